@@ -300,8 +300,8 @@ public sealed class WallpaperApiClient : IDisposable
         // bad or partial download never replaces the target.
         var tempPath = targetPath + ".download";
         progress?.Report(new DownloadProgressInfo(0, 0));
-        await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
-        await using (var target = File.Create(tempPath))
+        using (var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
+        using (var target = File.Create(tempPath))
         {
             var declaredLength = response.Content.Headers.ContentLength;
             // Falls back to the metadata length when the response has no Content-Length; with
@@ -339,7 +339,7 @@ public sealed class WallpaperApiClient : IDisposable
         }
 
         string hash;
-        await using (var download = File.OpenRead(tempPath))
+        using (var download = File.OpenRead(tempPath))
         {
             hash = CryptoText.Sha256Hex(download);
         }
@@ -368,14 +368,14 @@ public sealed class WallpaperApiClient : IDisposable
         await EnsureSuccessAsync(response, cancellationToken);
         Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
         var tempPath = targetPath + ".download";
-        await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-        await using (var target = File.Create(tempPath))
+        using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+        using (var target = File.Create(tempPath))
         {
             await source.CopyToAsync(target, cancellationToken);
         }
 
         string hash;
-        await using (var download = File.OpenRead(tempPath))
+        using (var download = File.OpenRead(tempPath))
         {
             hash = CryptoText.Sha256Hex(download);
         }
