@@ -361,12 +361,16 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    protected override void ExitThreadCore()
+    protected override void Dispose(bool disposing)
     {
-        SingleInstanceGuard.HandedOver -= OnHandedOver;
-        _notifyIcon.Visible = false;
-        _notifyIcon.Dispose();
-        _mainForm.Dispose();
-        base.ExitThreadCore();
+        if (disposing)
+        {
+            SingleInstanceGuard.HandedOver -= OnHandedOver;
+            _notifyIcon.Visible = false;
+            _notifyIcon.Dispose();
+            _mainForm.Dispose();
+        }
+
+        base.Dispose(disposing);
     }
 }

@@ -12,3 +12,28 @@ if [ ${#missing[@]} -gt 0 ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
+
+# The wallpaper service stand-in answers at https://torbetec.example, the only address the client calls:
+# the name points at this machine, a self-signed certificate for it is trusted by Mono, and the
+# stand-in runs on 127.0.0.1:443 in the background until it answers.
+stubs=$(cd "$(dirname "$0")" && pwd)
+server="$stubs/WallpaperServer"
+grep -q '[[:space:]]torbetec\.example$' /etc/hosts || echo "127.0.0.1 torbetec.example" >> /etc/hosts
+mkdir -p "$server/certs"
+if [ ! -f "$server/certs/torbetec.pem" ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=torbetec.example" \
+        -addext "subjectAltName=DNS:torbetec.example" \
+        -keyout "$server/certs/torbetec.key" -out "$server/certs/torbetec.pem" 2>/dev/null
+fi
+cert-sync --quiet --user "$server/certs/torbetec.pem" >/dev/null
+
+answers() { curl -s -o /dev/null --cacert "$server/certs/torbetec.pem" https://torbetec.example/api/client/update/latest; }
+if ! answers; then
+    dotnet build "$server" -o "$server/bin/stand-in" -v q -nologo >/dev/null
+    (cd "$server"
+        nohup dotnet bin/stand-in/WallpaperServer.dll --urls https://127.0.0.1:443 \
+        --CertificatePath=certs/torbetec.pem --CertificateKeyPath=certs/torbetec.key >server.log 2>&1 &
+        echo $! >server.pid)
+    for _ in $(seq 60); do answers && break; sleep 1; done
+    answers || { cat "$server/server.log"; echo "the wallpaper service stand-in did not start" >&2; exit 1; }
+fi

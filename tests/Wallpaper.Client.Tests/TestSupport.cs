@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.ExceptionServices;
 using Wallpaper.Client;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -26,7 +25,9 @@ public abstract class ClientTestBase : IDisposable
     /// <summary>Runs the built program, as Mono runs an .exe that a process starts.</summary>
     protected static (int ExitCode, string Output, string Error) RunProgram(params string[] args)
     {
-        var start = new ProcessStartInfo(typeof(Program).Assembly.Location, string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
+        // The built program beside the tests, not the shadow copy that xunit loads.
+        var program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyvoFen.exe");
+        var start = new ProcessStartInfo(program, string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -40,38 +41,43 @@ public abstract class ClientTestBase : IDisposable
     }
 
     /// <summary>
-    /// Runs the body on an STA thread with a Windows Forms message loop, as the tray program's
-    /// jobs run, and rethrows what it threw.
+    /// One STA thread with a Windows Forms message loop for the whole run, as the tray program has
+    /// one UI thread; Mono's Windows Forms does not take a new UI thread for each test.
     /// </summary>
-    protected static void RunOnUiThread(Func<Task> body)
+    private static readonly Lazy<SynchronizationContext> UiThread = new(() =>
     {
-        Exception? failure = null;
+        var ready = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            SynchronizationContext.Current!.Post(async _ =>
-            {
-                try
-                {
-                    await body();
-                }
-                catch (Exception ex)
-                {
-                    failure = ex;
-                }
-                finally
-                {
-                    Application.ExitThread();
-                }
-            }, null);
+            var context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.SetResult(context);
             Application.Run();
-        });
+        })
+        {
+            IsBackground = true,
+        };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
-        if (failure is not null)
+        return ready.Task.Result;
+    });
+
+    /// <summary>Runs the body on the UI thread, as the tray program's jobs run, and rethrows what it threw.</summary>
+    protected static void RunOnUiThread(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiThread.Value.Post(async _ =>
         {
-            ExceptionDispatchInfo.Capture(failure).Throw();
-        }
+            try
+            {
+                await body();
+                done.SetResult(true);
+            }
+            catch (Exception ex)
+            {
+                done.SetException(ex);
+            }
+        }, null);
+        done.Task.GetAwaiter().GetResult();
     }
 }
