@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
 # Makes a clean Debian machine ready to build, test and run the client: Mono with Windows Forms
-# (libgdiplus), and Xvfb for its windows.
+# (libgdiplus), Xvfb for its windows, and the stand-ins for the Windows desktop and the service.
 set -euo pipefail
 
-packages=(mono-devel libgdiplus xvfb xauth)
+packages=(mono-devel libgdiplus xvfb xauth ca-certificates-mono gcc openssl curl)
 missing=()
 for package in "${packages[@]}"; do
     dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
@@ -13,10 +13,13 @@ if [ ${#missing[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
 
+# The Windows desktop stand-in: libuser32.so, which Mono loads for user32.dll through LD_LIBRARY_PATH.
+stubs=$(cd "$(dirname "$0")" && pwd)
+gcc -shared -fPIC -O2 -o "$stubs/user32/libuser32.so" "$stubs/user32/user32.c"
+
 # The wallpaper service stand-in answers at https://torbetec.example, the only address the client calls:
 # the name points at this machine, a self-signed certificate for it is trusted by Mono, and the
 # stand-in runs on 127.0.0.1:443 in the background until it answers.
-stubs=$(cd "$(dirname "$0")" && pwd)
 server="$stubs/WallpaperServer"
 grep -q '[[:space:]]torbetec\.example$' /etc/hosts || echo "127.0.0.1 torbetec.example" >> /etc/hosts
 mkdir -p "$server/certs"
