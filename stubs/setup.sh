@@ -28,6 +28,9 @@ if [ ! -f "$server/certs/torbetec.pem" ]; then
         -addext "subjectAltName=DNS:torbetec.example" \
         -keyout "$server/certs/torbetec.key" -out "$server/certs/torbetec.pem" 2>/dev/null
 fi
+# Mono's store names a certificate by its subject's hash: one from an earlier checkout has the same
+# name, and cert-sync, dropping it, would drop the new one with it.
+rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -subject_hash -noout -in "$server/certs/torbetec.pem").0"
 cert-sync --quiet --user "$server/certs/torbetec.pem" >/dev/null
 
 answers() { curl -s -o /dev/null --cacert "$server/certs/torbetec.pem" https://torbetec.example/api/client/update/latest; }
