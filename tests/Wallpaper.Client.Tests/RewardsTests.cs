@@ -6,13 +6,31 @@ namespace Wallpaper.Client.Tests;
 /// <summary>The promotion link and red packets through the service stand-in, each test as a new device.</summary>
 public sealed class RewardsTests : ClientTestBase
 {
+    private readonly RegistryKey _cryptography = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography");
+    private readonly object? _machineGuid;
+
     public RewardsTests()
     {
         ClientPreferences.MarkStartupPromptShown();
         ClientPreferences.SetAutoUpdateEnabled(false);
         // The device id comes from the machine GUID, so a new GUID makes a device the service has not seen.
-        using var cryptography = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography");
-        cryptography.SetValue("MachineGuid", Guid.NewGuid().ToString());
+        _machineGuid = _cryptography.GetValue("MachineGuid");
+        _cryptography.SetValue("MachineGuid", Guid.NewGuid().ToString());
+    }
+
+    public override void Dispose()
+    {
+        if (_machineGuid is null)
+        {
+            _cryptography.DeleteValue("MachineGuid");
+        }
+        else
+        {
+            _cryptography.SetValue("MachineGuid", _machineGuid);
+        }
+
+        _cryptography.Dispose();
+        base.Dispose();
     }
 
     [Fact]
