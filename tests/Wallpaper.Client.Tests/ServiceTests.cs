@@ -62,7 +62,7 @@ public sealed class ServiceTests : ClientTestBase
         var ticket = await IssuedTicketAsync();
         var store = new CredentialStore();
         var start = new System.Diagnostics.ProcessStartInfo(
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyvoFen.exe"),
+            ProgramPath,
             $"--app-data \"{AppData}\" --background {PromotionHandoffParser.BuildUri(ticket)}")
         {
             UseShellExecute = false,

@@ -22,12 +22,13 @@ public abstract class ClientTestBase : IDisposable
         ClientPaths.ConfigureAppDataRoot(null);
     }
 
+    /// <summary>The built program beside the tests, not the shadow copy that xunit loads.</summary>
+    protected static string ProgramPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyvoFen.exe");
+
     /// <summary>Runs the built program, as Mono runs an .exe that a process starts.</summary>
     protected static (int ExitCode, string Output, string Error) RunProgram(params string[] args)
     {
-        // The built program beside the tests, not the shadow copy that xunit loads.
-        var program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyvoFen.exe");
-        var start = new ProcessStartInfo(program, string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
+        var start = new ProcessStartInfo(ProgramPath, string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
