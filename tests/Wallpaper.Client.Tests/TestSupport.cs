@@ -26,9 +26,12 @@ public abstract class ClientTestBase : IDisposable
     protected static string ProgramPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyvoFen.exe");
 
     /// <summary>Runs the built program, as Mono runs an .exe that a process starts.</summary>
-    protected static (int ExitCode, string Output, string Error) RunProgram(params string[] args)
+    protected static (int ExitCode, string Output, string Error) RunProgram(params string[] args) =>
+        RunProgramAt(ProgramPath, args);
+
+    protected static (int ExitCode, string Output, string Error) RunProgramAt(string program, params string[] args)
     {
-        var start = new ProcessStartInfo(ProgramPath, string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
+        var start = new ProcessStartInfo(program, string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,

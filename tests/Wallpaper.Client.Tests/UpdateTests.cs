@@ -62,6 +62,20 @@ public sealed class UpdateTests : ClientTestBase
     }
 
     [Fact]
+    public void TheBuiltProgramRunsAloneAsAnUpdatePackage()
+    {
+        var package = Path.Combine(AppData, "package", "CyvoFen.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(package)!);
+        File.Copy(ProgramPath, package);
+
+        var (exitCode, _, error) = RunProgramAt(package, "--app-data", AppData, "--activate-invite",
+            PromotionHandoffParser.BuildUri(new string('A', 43)));
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("邀请票据无效或已失效", error);
+    }
+
+    [Fact]
     public async Task NoUpdateWhenTheNewestPackageIsNotNewer()
     {
         using var api = new WallpaperApiClient(null!);
