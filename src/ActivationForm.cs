@@ -31,7 +31,7 @@ public sealed class ActivationForm : Form
         // Any address other than the official one collapses to the default, so the label below
         // always shows the address actually called.
         _serverBaseUrl = ClientOptions.NormalizeServerBaseUrl(serverBaseUrl);
-        Text = "关联星野壁纸邀请";
+        Text = "关联" + AppBrand.Name + "邀请";
         Icon = AppIcon.Load();
         StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedDialog;

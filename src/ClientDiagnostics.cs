@@ -16,10 +16,10 @@ internal static class ClientDiagnostics
 
     /// <summary>
     /// Replaces "name: value" or "name=value" pairs with name=[REDACTED_SECRET]; the value ends at
-    /// whitespace, comma or semicolon.
+    /// whitespace, comma or semicolon, and a "Bearer " scheme before it is redacted with it.
     /// </summary>
     private static readonly Regex SecretPattern = new(
-        @"(?i)\b(authorization|bearer|token|access[_-]?token|refresh[_-]?token|handoff[_-]?ticket|license(?:code)?)\b\s*[:=]\s*[^\s,;]+",
+        @"(?i)\b(authorization|bearer|token|access[_-]?token|refresh[_-]?token|handoff[_-]?ticket|license(?:code)?)\b\s*[:=]\s*(?:bearer\s+)?[^\s,;]+",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>

@@ -60,6 +60,7 @@ public sealed class RulesTests : ClientTestBase
         var lines = File.ReadAllLines(ClientDiagnostics.LogFilePath);
         var line = Assert.Single(lines);
         Assert.DoesNotContain("abc123", line);
+        Assert.DoesNotContain("xyz", line);
         Assert.DoesNotContain("secretvalue", line);
         Assert.Contains("token=[REDACTED_SECRET]", line);
         Assert.Contains("?ticket=[REDACTED_SECRET]&size=1", line);
