@@ -44,7 +44,7 @@ internal static class ClientDiagnostics
                 // so logging still has a path.
                 return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "CyvoFen",
+                    AppBrand.AppDataDirectoryName,
                     "logs",
                     "client.log");
             }

@@ -22,7 +22,7 @@ public static class ClientPaths
             // throws if creation fails.
             var root = _configuredAppDataRoot ?? Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "CyvoFen");
+                AppBrand.AppDataDirectoryName);
             Directory.CreateDirectory(root);
             return root;
         }

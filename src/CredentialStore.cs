@@ -10,7 +10,7 @@ public sealed class CredentialStore
     /// <summary>
     /// Extra entropy bound to the blob; changing it makes every existing activation.bin unreadable.
     /// </summary>
-    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("CyvoFen.v1");
+    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes(AppBrand.CredentialEntropy);
 
     public ActivationState? Load()
     {
