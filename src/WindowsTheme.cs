@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Windows.Forms.Layout;
 using Microsoft.Win32;
 
 namespace Wallpaper.Client;
